@@ -104,7 +104,7 @@ internal static class Program
         Uri uri = new Uri(argument);
         // A missing src becomes an empty path, which File.Exists rejects, giving exit code 3.
         string value = HttpUtility.ParseQueryString(uri.Query).Get("src");
-        return Uri.UnescapeDataString(value ?? "");
+        return value ?? "";
     }
 
     private static void FourCC(BinaryWriter writer, string value)

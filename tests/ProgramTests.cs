@@ -29,8 +29,8 @@ public sealed class ProgramTests : IDisposable
     [Fact]
     public void LinkConvertsEscapedSrcPathWithCaseInsensitiveScheme()
     {
-        // A 1x1 image rounds to 0 and is raised to the minimum of 2.
-        string image = Bmp("one pixel.bmp", 1, 1);
+        // A 1x1 image rounds to 0 and is raised to the minimum of 2; "%41" in the name is decoded once only.
+        string image = Bmp("one pixel%41.bmp", 1, 1);
         Assert.Equal(0, Run("VicizImage://upload?src=" + Uri.EscapeDataString(image)));
         Assert.Equal((2, 2), CheckAvi(image));
     }
